@@ -1,4 +1,3 @@
-using Windows.ApplicationModel.Background;
 using Windows.Foundation.Collections;
 using Windows.Storage;
 
