@@ -28,6 +28,7 @@ namespace IXVEVO.DynamicWallpaper.Tests
         public void Dispose()
         {
             EndWatchdogs();
+            DynamicWallpaperStorageDataHelper.SetAppData(new DynamicWallpaperStorageData());
             Directory.SetCurrentDirectory(Path.GetTempPath());
             Directory.Delete(_workDir, true);
         }
