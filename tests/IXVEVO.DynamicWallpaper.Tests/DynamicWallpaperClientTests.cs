@@ -15,6 +15,7 @@ namespace IXVEVO.DynamicWallpaper.Tests
     public class DynamicWallpaperClientTests : IDisposable
     {
         private const string RStoneIniPath = @"C:\hp\BIN\RStone.ini";
+        private const string DeviceRStoneIni = "[BIOS Strings]\nOLED=1\nFeatureByteBrandName=Spectre\nHardwarePlatformCycle=25C1\nSystemID=8C2F";
         private const string DesktopKeyPath = @"HKEY_CURRENT_USER\Control Panel\Desktop";
         private static int _iniVersion;
         private readonly string _workDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -90,7 +91,7 @@ namespace IXVEVO.DynamicWallpaper.Tests
         [Fact]
         public void BiosStringRequestsAnswerRStoneIni()
         {
-            WriteRStoneIni("[BIOS Strings]\nOLED=1\nFeatureByteBrandName=Spectre\nHardwarePlatformCycle=25C1\nSystemID=8C2F");
+            WriteRStoneIni(DeviceRStoneIni);
 
             Assert.Equal("\"1\"", Ask(DynamicWallpaperCmd._GetIsOLED));
             Assert.Equal("\"Spectre\"", Ask(DynamicWallpaperCmd._GetFeatureByteBrandName));
@@ -120,7 +121,7 @@ namespace IXVEVO.DynamicWallpaper.Tests
         [Fact]
         public void EnablementInfoAnswersBiosStringsAndState()
         {
-            WriteRStoneIni("[BIOS Strings]\nOLED=1\nFeatureByteBrandName=Spectre\nHardwarePlatformCycle=25C1\nSystemID=8C2F");
+            WriteRStoneIni(DeviceRStoneIni);
             DynamicWallpaperStorageDataHelper.SetAppData(new DynamicWallpaperStorageData { IsDynamicWallpaperOn = true });
 
             var info = JsonConvert.DeserializeObject<Dictionary<string, object>>(Ask(DynamicWallpaperCmd._GetEnablementInfo));
