@@ -24,6 +24,8 @@ namespace IXVEVO.DynamicWallpaper.Example
             }
 
             DynamicWallpaperClient.Instance.Initialize();
+            // the connection in stubs/ stands for the app at the other end: it needs no opening, and a message
+            // sent on it arrives as a request there, answered by the client
             var connection = new AppServiceConnection();
             connection.RequestReceived += DynamicWallpaperClient.Instance.HandleConnectionRequestReceived;
 
