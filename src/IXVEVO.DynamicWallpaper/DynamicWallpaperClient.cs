@@ -45,7 +45,7 @@ namespace IXVEVO.DynamicWallpaper
             }
             catch (Exception ex)
             {
-                LogHelper.WriteLog(string.Format("Initialize(): {0}", ex), LogType.LogTypeError);
+                LogHelper.WriteLog(string.Format("Initialize(): {0}", ex), LogType.Error);
             }
         }
 
@@ -60,7 +60,7 @@ namespace IXVEVO.DynamicWallpaper
             }
             catch (Exception ex)
             {
-                LogHelper.WriteLog(ex.Message, LogType.LogTypeError);
+                LogHelper.WriteLog(ex.Message, LogType.Error);
             }
         }
         #region DynamicWallpaper Setting Logic
@@ -118,7 +118,7 @@ namespace IXVEVO.DynamicWallpaper
             }
             catch (Exception ex)
             {
-                LogHelper.WriteLog($"{ex}", LogType.LogTypeError);
+                LogHelper.WriteLog($"{ex}", LogType.Error);
                 return new ValueSet();
             }
         }
@@ -130,7 +130,7 @@ namespace IXVEVO.DynamicWallpaper
                 string path = RStoneIniPath;
                 if (!File.Exists(path))
                 {
-                    LogHelper.WriteLog(@"RStone.ini not found: " + path, LogType.LogTypeError);
+                    LogHelper.WriteLog(@"RStone.ini not found: " + path, LogType.Error);
                     return string.Empty;
                 }
 
@@ -153,7 +153,7 @@ namespace IXVEVO.DynamicWallpaper
             }
             catch (Exception ex)
             {
-                LogHelper.WriteLog($"{ex}", LogType.LogTypeError);
+                LogHelper.WriteLog($"{ex}", LogType.Error);
                 return string.Empty;
             }
         }
@@ -186,7 +186,7 @@ namespace IXVEVO.DynamicWallpaper
             }
             catch (Exception ex)
             {
-                LogHelper.WriteLog($"{ex}", LogType.LogTypeError);
+                LogHelper.WriteLog($"{ex}", LogType.Error);
             }
         }
 
@@ -223,7 +223,7 @@ namespace IXVEVO.DynamicWallpaper
             }
             catch (Exception ex)
             {
-                LogHelper.WriteLog($"{ex}", LogType.LogTypeError);
+                LogHelper.WriteLog($"{ex}", LogType.Error);
             }
         }
 
@@ -277,7 +277,7 @@ namespace IXVEVO.DynamicWallpaper
             catch (Exception ex)
             {
                 //Logging
-                LogHelper.WriteLog($"Failed to kill IXVEVO.DynamicWallpaperBackground.exe: {ex}", LogType.LogTypeError);
+                LogHelper.WriteLog($"Failed to kill IXVEVO.DynamicWallpaperBackground.exe: {ex}", LogType.Error);
             }
         }
         #endregion

@@ -7,7 +7,6 @@ namespace IXVEVO.DynamicWallpaper.Logging
     {
         Info,
         Warning,
-        Error,
-        LogTypeError = Error
+        Error
     }
 }
