@@ -93,7 +93,7 @@ namespace IXVEVO.DynamicWallpaper
                             userWallpaperSettings["tileWallpaper"]?.ToString() ?? "0");
                         LogHelper.WriteLog($"Restored TileWallpaper to registry, result: {regResult}", regResult ? LogType.Info : LogType.Warning);
 
-                        bool sysResult = SystemParametersInfo(SPI_SETDESKWALLPAPER, 0, wallpaperPath, SPIF_UPDATEINIFILE | SPIF_SEND_CHANGE_SAFE());
+                        bool sysResult = SystemParametersInfo(SPI_SETDESKWALLPAPER, 0, wallpaperPath, SPIF_UPDATEINIFILE | SPIF_SENDCHANGE);
                         LogHelper.WriteLog("SystemParametersInfo applied=" + sysResult.ToString(), sysResult ? LogType.Info : LogType.Warning);
                     }
                     else
@@ -111,7 +111,5 @@ namespace IXVEVO.DynamicWallpaper
                 LogHelper.WriteLog("Error restoring user wallpaper: " + ex.Message, LogType.Error);
             }
         }
-
-        private static int SPIF_SEND_CHANGE_SAFE() => SPIF_SENDCHANGE;
     }
 }
