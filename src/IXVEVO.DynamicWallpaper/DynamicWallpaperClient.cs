@@ -68,9 +68,7 @@ namespace IXVEVO.DynamicWallpaper
         {
             try
             {
-                string cmd = string.Empty;
-                string value = string.Empty;
-                (cmd, value) = PayloadHelper.PayloadParser(message);
+                (string cmd, string value) = PayloadHelper.PayloadParser(message);
                 LogHelper.WriteLog($"Receive: subCommand = {cmd}, value = {value}");
 
                 var res = new ValueSet();
