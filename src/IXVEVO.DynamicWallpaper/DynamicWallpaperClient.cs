@@ -199,8 +199,8 @@ namespace IXVEVO.DynamicWallpaper
                 bool shouldFpAlive = CheckIfFeatureOn();
 
                 // Check if feature process and wathdog process are alive
-                Process[] fpExe = Process.GetProcessesByName("IXVEVO.DynamicWallpaperBackground");
-                bool isFpAlive = fpExe.Any();
+                Process[] fpProcesses = Process.GetProcessesByName("IXVEVO.DynamicWallpaperBackground");
+                bool isFpAlive = fpProcesses.Any();
                 Process[] watchdogProcesses = Process.GetProcessesByName("IXVEVO.DynamicWallpaperWatchdog");
                 bool isWatchdogAlive = watchdogProcesses.Any();
                 LogHelper.WriteLog($"shouldFpAlive = {shouldFpAlive}, isFpAlive = {isFpAlive}, isWatchdogAlive = {isWatchdogAlive}");
