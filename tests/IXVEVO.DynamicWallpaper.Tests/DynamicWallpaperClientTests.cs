@@ -84,7 +84,7 @@ namespace IXVEVO.DynamicWallpaper.Tests
             ValueSet reply = Send(DynamicWallpaperCmd._GetSystemID);
 
             Assert.Equal(5, reply.Count);
-            Assert.Equal(64, ((string)reply["data0"]).Length);
+            Assert.Equal(PayloadHelper.stringPieceMaxSize, ((string)reply["data0"]).Length);
             Assert.Equal(JsonConvert.SerializeObject(systemId), PayloadHelper.PayloadParser(reply).Item2);
         }
 
